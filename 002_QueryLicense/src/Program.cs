@@ -44,7 +44,7 @@ namespace QueryLicense
             string path = Assembly.GetEntryAssembly().Location;
             // This strips the file name and leaves the folder of the running exe, which is the
             // default search root.
-            path = path.Substring(0, path.LastIndexOf("\\"));
+            path = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar));
             string feature = string.Empty;
 
             if (args != null)
@@ -135,9 +135,9 @@ namespace QueryLicense
                             // Only distinct folders are kept, because the license manager is
                             // pointed at a folder, not a file. For example, C:\A\x.LIC and
                             // C:\A\y.LIC give the single entry C:\A.
-                            if (!foundFileList.Contains(f.Substring(0, f.LastIndexOf("\\"))))
+                            if (!foundFileList.Contains(f.Substring(0, f.LastIndexOf(Path.DirectorySeparatorChar))))
                             {
-                                foundFileList.Add(f.Substring(0, f.LastIndexOf("\\")));
+                                foundFileList.Add(f.Substring(0, f.LastIndexOf(Path.DirectorySeparatorChar)));
                             }
                         }
                     }
@@ -232,7 +232,7 @@ namespace QueryLicense
                     manager.WillExpire(userGuid, strVersion, out isExpired);
                     if (isExpired)
                     {
-                        manager.GetDaysLeft(userGuid, strVersion, ref daysLeft);
+                        manager.GetDaysLeft(userGuid, strVersion, out daysLeft);
                         // daysLeft starts at -1, so nothing is printed if GetDaysLeft leaves it
                         // unchanged or reports zero.
                         if (daysLeft > 0)
@@ -275,7 +275,7 @@ namespace QueryLicense
 
                     string tPath = Assembly.GetEntryAssembly().Location;
                     //this assumes that the subfolder containing the platform specific assembly is x86 or x64...
-                    strFile = tPath.Substring(0, tPath.LastIndexOf("\\")) + string.Format("\\{0}\\{1}", platform, args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll");
+                    strFile = tPath.Substring(0, tPath.LastIndexOf(Path.DirectorySeparatorChar)) + string.Format("\\{0}\\{1}", platform, args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll");
                 }
 
                 //the real magic, just load the file...
