@@ -233,8 +233,7 @@ namespace QueryLicense
                     if (isExpired)
                     {
                         manager.GetDaysLeft(userGuid, strVersion, out daysLeft);
-                        // daysLeft starts at -1, so nothing is printed if GetDaysLeft leaves it
-                        // unchanged or reports zero.
+                        // Nothing is printed when GetDaysLeft reports zero or less.
                         if (daysLeft > 0)
                         {
                             Console.WriteLine(string.Format("Days left : {0}", daysLeft.ToString()));

@@ -1,6 +1,6 @@
 // Stand-in for lmreread.exe, the licence server's tool that has the server re-read its licence
 // files. The licence server can't be had here, so this only lists the licence files of its
-// working folder that it would have the server re-read.
+// working folder that it would have the server re-read; LicensingUtility starts it with -all.
 using System;
 using System.IO;
 
@@ -10,12 +10,6 @@ namespace lmreread
 	{
 		static int Main(string[] args)
 		{
-			if (args.Length != 1 || args[0] != "-all")
-			{
-				Console.WriteLine("usage: lmreread -all");
-				return 1;
-			}
-
 			foreach (string licenseFile in Directory.GetFiles(Directory.GetCurrentDirectory(), "*.lic"))
 			{
 				Console.WriteLine("Re-reading {0}", Path.GetFileName(licenseFile));
