@@ -75,7 +75,8 @@ internal abstract class IManager : IDisposable
 
 internal partial class FlexManager : IManager, IDisposable
 {
-	public event ReconnectionHandler OnReconnected;
+	// Subscribers are kept in the base event, the one that RaiseReconnectionEvent reads.
+	public override event ReconnectionHandler OnReconnected { add { base.OnReconnected += value; } remove { base.OnReconnected -= value; } }
 
 	[DllImport("Adrsrc.dll", CharSet=CharSet.Ansi)]
 	unsafe extern static FlexWrapper * create();

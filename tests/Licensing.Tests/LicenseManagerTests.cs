@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Reflection;
 using Xunit;
 
 namespace Licensing.Tests
@@ -145,6 +146,22 @@ namespace Licensing.Tests
 				Assert.True(manager.GetCompositeHostID(out compositeHostID));
 				Assert.NotEmpty(compositeHostID);
 				Assert.Equal(compositeHostID, vendorHostID);
+			}
+		}
+
+		[Fact]
+		public void ReconnectionRaisedByTheBackendReachesASubscriberOfTheBackend()
+		{
+			Type flexManager = typeof(LicenseManager).Assembly.GetType("FlexManager");
+			using (IDisposable backend = (IDisposable)Activator.CreateInstance(flexManager))
+			{
+				bool heard = false;
+				Action hear = () => heard = true;
+				EventInfo onReconnected = flexManager.GetEvent("OnReconnected", BindingFlags.DeclaredOnly | BindingFlags.Public | BindingFlags.Instance);
+				onReconnected.AddEventHandler(backend, Delegate.CreateDelegate(onReconnected.EventHandlerType, hear.Target, hear.Method));
+
+				flexManager.GetMethod("RaiseReconnectionEvent", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(backend, null);
+				Assert.True(heard);
 			}
 		}
 	}
