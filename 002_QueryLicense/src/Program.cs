@@ -50,10 +50,9 @@ namespace QueryLicense
             if (args != null)
             {
                 int length = args.GetLength(0);
-                // The program path is always present, so this is normally true. If the user gives
-                // no values, args[1] throws in both tries below and the program exits with
-                // InvalidGUID.
-                if (length > 0)
+                // The program path is always present as args[0], so the user's values start at
+                // args[1]. With none given, the calling sequence is shown.
+                if (length > 1)
                 {
                     try
                     {

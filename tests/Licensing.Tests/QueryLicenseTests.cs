@@ -47,8 +47,8 @@ namespace Licensing.Tests
 		{
 			string output;
 
-			Assert.Equal(-1004 & 0xFF, Run("", out output));
-			Assert.Contains("Invalid GUID.", output);
+			Assert.Equal(0, Run("", out output));
+			Assert.Contains("The calling sequence should be: QueryLicense Guid Version Root_Folder -or-", output);
 
 			Assert.Equal(-1002 & 0xFF, Run(guid, out output));
 			Assert.Contains("You asked for GUID : 01234567-89ab-cdef-0123-456789abcdef", output);
