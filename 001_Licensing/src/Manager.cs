@@ -76,7 +76,11 @@ internal abstract class IManager : IDisposable
 internal partial class FlexManager : IManager, IDisposable
 {
 	// Subscribers are kept in the base event, the one that RaiseReconnectionEvent reads.
-	public override event ReconnectionHandler OnReconnected { add { base.OnReconnected += value; } remove { base.OnReconnected -= value; } }
+	public override event ReconnectionHandler OnReconnected
+	{
+		add { base.OnReconnected += value; }
+		remove { base.OnReconnected -= value; }
+	}
 
 	[DllImport("Adrsrc.dll", CharSet=CharSet.Ansi)]
 	unsafe extern static FlexWrapper * create();
