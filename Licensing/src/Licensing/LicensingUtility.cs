@@ -182,8 +182,7 @@ namespace Licensing
 		/// <returns>The name of the license manager service</returns>
 		public string GetServiceName()
 		{
-			string serviceName = "RENVENOR ESS LM";
-			return serviceName;
+			return "RENVENOR ESS LM";
 		}
 
 		/// <summary>
@@ -334,7 +333,7 @@ namespace Licensing
 			// Wait for exit
 			proc.WaitForExit();
 
-			return (proc.ExitCode == 0) ? true : false;
+			return proc.ExitCode == 0;
 		}
 
 		/// <summary>
