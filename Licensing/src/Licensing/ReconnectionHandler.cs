@@ -1,6 +1,3 @@
-using System.Runtime.ConstrainedExecution;
-using System.Security;
-using System.Security.Cryptography.X509Certificates;
 namespace Licensing
 {
 	/// <summary>
