@@ -232,12 +232,12 @@ internal partial class FlexManager : IManager, IDisposable
 	{
 		bool success = true;
 
-		IntPtr pFeaturePtr = Marshal.StringToHGlobalAnsi(sLocation);
-		sbyte* pFeature = (sbyte*)pFeaturePtr.ToPointer();
+		IntPtr pLocationPtr = Marshal.StringToHGlobalAnsi(sLocation);
+		sbyte* pLocation = (sbyte*)pLocationPtr.ToPointer();
 
-		success = (setLicenseLocation(m_pAPI, pFeature)) && success;
+		success = (setLicenseLocation(m_pAPI, pLocation)) && success;
 
-		Marshal.FreeHGlobal((IntPtr)pFeature);
+		Marshal.FreeHGlobal(pLocationPtr);
 		return success;
 	}
 		
