@@ -39,9 +39,9 @@ namespace Licensing
 			{
 				// The extension check is case-insensitive, so "info.XML" is accepted while
 				// "info.xml.bak" is rejected.
-				FileInfo dbgLocation = new FileInfo(location);
+				FileInfo locationInfo = new FileInfo(location);
 				// Check that we're exclusively an XML file
-				if (dbgLocation.Extension.ToLower() != ".xml")
+				if (locationInfo.Extension.ToLower() != ".xml")
 				{
 					return false;
 				}
